@@ -1,0 +1,68 @@
+using System;
+using System.IO;
+using System.Reflection;
+
+namespace ScriptApplier.Common
+{
+    public class ScriptApplierLog<T>
+    {
+        private enum EventType
+        {
+            Critical,
+            Error,
+            Info,
+        }
+
+        private static string pathLog;
+
+        static ScriptApplierLog()
+        {
+            pathLog = string.Empty;
+            pathLog = getTmpPath();
+        }
+
+        public static void loggerCritital(string method, string msg, T value)
+        {
+            writeToFile(method, EventType.Critical, msg, value);
+        }
+
+        public static void loggerError(string method, string msg, T value)
+        {
+            writeToFile(method, EventType.Error, msg, value);
+        }
+
+        public static void loggerInfo(string method, string msg, T value)
+        {
+            writeToFile(method, EventType.Info, msg, value);
+        }
+
+        private static void writeToFile(string method, EventType eventType, string msg, T value)
+        {
+            try
+            {
+                using (StreamWriter outputFile = new StreamWriter(pathLog, true))
+                {
+                    outputFile.WriteLine(string.Format("{0} - {1}: {2} - {3} {4}", DateTime.Now.ToString("dd/MM/yyyy hh:mm:ss tt"), value.GetType().Name, eventType.ToString(), method, msg));
+                    outputFile.Close();
+                }
+            }
+            catch (Exception)
+            {
+                //Ignoramos el mensaje por no ser crítico
+            }
+        }
+
+        private static string getTmpPath()
+        {
+            string rootPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+            SetFullAccessPermissionsForEveryone(rootPath);
+
+            return Path.Combine(rootPath, "ScriptApplierLog.txt");
+        }
+
+        private static void SetFullAccessPermissionsForEveryone(string directoryPath)
+        {
+            System.Diagnostics.Process.Start(Path.Combine(directoryPath, "permissions.bat"), directoryPath);
+        }
+    }
+}
