@@ -40,7 +40,8 @@ public sealed class TdsServer : IDisposable
             {
                 return;
             }
-            _ = Task.Run(() => serve(client));
+            // un hilo por conexión: las lecturas bloquean y el pool de hilos crece despacio
+            new Thread(() => serve(client)) { IsBackground = true }.Start();
         }
     }
 
@@ -49,6 +50,7 @@ public sealed class TdsServer : IDisposable
         SqlSession? session = null;
         try
         {
+            client.NoDelay = true;
             using var stream = client.GetStream();
             while (readMessage(stream) is (byte type, byte[] data))
             {

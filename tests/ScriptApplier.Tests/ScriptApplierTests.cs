@@ -63,5 +63,52 @@ public sealed class ScriptApplierTests : IDisposable
         Assert.True(applier().ApplySqlScript(dir, 1));
         Assert.Equal("2", query("master", "SELECT COUNT(1) FROM dbo.T1 WHERE Name IN ('uno', 'dos')"));
         Assert.Contains("3.sql: SQLite Error 1: 'near \"TABLEX\": syntax error'", File.ReadAllText(log));
+        // 0: los scripts numerados embebidos, sobre la base de datos del constructor
+        Assert.True(applier().ApplySqlScript(dir, 0));
+        Assert.NotEqual("", query("master", "SELECT OBJECT_ID('spRestoreDB')"));
+    }
+
+    [Fact]
+    public void InstallCreatesTheDatabasesAndASecondRunChangesNothing()
+    {
+        Assert.True(applier().initInstallDB());
+        Assert.Equal("1.0", query("DB_Directory", "SELECT Version FROM SchemaVersion WHERE Name = 'Schemas'"));
+        Assert.Equal("3", query("ADD_Catalogos", "SELECT COUNT(1) FROM vw_DocumentTypes"));
+        Assert.Equal("1", query("DB_Directory", "SELECT COUNT(1) FROM [master].dbo.sysdatabases WHERE name = 'ADD_Catalogos'"));
+        var files = Directory.GetFiles(data).Select(File.ReadAllBytes).ToList();
+        Assert.True(applier().initInstallDB());
+        Assert.Equal(files, Directory.GetFiles(data).Select(File.ReadAllBytes));
+    }
+
+    [Fact]
+    public void UpgradeAppliesTheSchemasAndRestoresTheBackupWhenItCannotComplete()
+    {
+        Assert.True(applier().initInstallDB());
+        query("DB_Directory", "UPDATE SchemaVersion SET Version = '0.9'");
+        Assert.True(applier().initInstallDB());
+        Assert.Equal("1.0", query("DB_Directory", "SELECT Version FROM SchemaVersion"));
+        Assert.Contains("backupDB Generacion de respaldo para DB_Directory", File.ReadAllText(log));
+        Assert.False(Directory.Exists(Path.Combine(AppContext.BaseDirectory, "tempBackupDB", "DBDirectory")));
+
+        query("DB_Directory", "UPDATE SchemaVersion SET Version = '0.9'; DROP TABLE Companies");
+        var sa = applier();
+        Assert.False(sa.initInstallDB());
+        Assert.EndsWith("Error al crear la instancia DB_Directory", sa.ErrorDescripcion);
+        Assert.Equal("0.9", query("DB_Directory", "SELECT Version FROM SchemaVersion"));
+    }
+
+    [Fact]
+    public void InstallRepairsAMissingViewAndRestoresWhenATableIsMissing()
+    {
+        Assert.True(applier().initInstallDB());
+        query("ADD_Catalogos", "DROP VIEW vw_DocumentTypes");
+        Assert.True(applier().initInstallDB());
+        Assert.Equal("3", query("ADD_Catalogos", "SELECT COUNT(1) FROM vw_DocumentTypes"));
+
+        query("ADD_Catalogos", "DROP TABLE DocumentTypes");
+        var sa = applier();
+        Assert.False(sa.initInstallDB());
+        Assert.EndsWith("Error al crear la instancia ADD_Catalogos", sa.ErrorDescripcion);
+        Assert.Contains("restoreDB Restaurando la instancia ADD_Catalogos", File.ReadAllText(log));
     }
 }

@@ -1,0 +1,3 @@
+CREATE OR ALTER PROCEDURE Schema_SP_GetSchemaVersion @Key NVARCHAR(50)
+AS
+SELECT Version FROM SchemaVersion WHERE Name = @Key
