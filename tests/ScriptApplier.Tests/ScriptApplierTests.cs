@@ -111,4 +111,29 @@ public sealed class ScriptApplierTests : IDisposable
         Assert.EndsWith("Error al crear la instancia ADD_Catalogos", sa.ErrorDescripcion);
         Assert.Contains("restoreDB Restaurando la instancia ADD_Catalogos", File.ReadAllText(log));
     }
+
+    [Fact]
+    public void ApplyingACompanyTemplateNeedsAKnownTemplateAndAnExistingDatabase()
+    {
+        Assert.True(applier().initInstallDB());
+        query("master", "CREATE DATABASE document_1_content");
+        Assert.True(applier().ApplySqlScript("Content", "document_1_content"));
+        Assert.Equal("0", query("document_1_content", "SELECT COUNT(1) FROM vw_Documents"));
+        Assert.False(applier().ApplySqlScript("Unknown", "document_1_content"));
+        Assert.False(applier().ApplySqlScript("Content", "NoSuchDb"));
+        Assert.Contains("Cannot open database \"NoSuchDb\" requested by the login", File.ReadAllText(log));
+        Assert.Contains("No se pudo establecer conexión con la instancia", File.ReadAllText(log));
+    }
+
+    [Fact]
+    public void FixForCompanyMakesTheViewAgain()
+    {
+        Assert.True(applier().initInstallDB());
+        query("master", "CREATE DATABASE document_1_content");
+        Assert.True(applier().ApplySqlScript("Content", "document_1_content"));
+        query("document_1_content", "DROP VIEW vw_Documents");
+        Assert.Equal(1, applier().ApplyFixForCompany("Content", "document_1_content"));
+        Assert.Equal("0", query("document_1_content", "SELECT COUNT(1) FROM vw_Documents"));
+        Assert.Contains("Aplicando los scripts de correccion de Content en la instancia document_1_content", File.ReadAllText(log));
+    }
 }

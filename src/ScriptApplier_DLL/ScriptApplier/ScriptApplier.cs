@@ -479,6 +479,7 @@ namespace ScriptApplier
         /// <returns></returns>
         private bool applyFixScripts(string folder, string instance)
         {
+            ScriptApplierLog<ScriptApplier>.loggerInfo(MethodBase.GetCurrentMethod().Name, String.Format("Aplicando los scripts de correccion de {0} en la instancia {1}", folder, instance), this);
             // cambiar a la instancia donde se ejecutaran los scripts
             dbProvider.changeDB(instance);
             //Obtener_lista_scripts

@@ -7,7 +7,11 @@ INSERT INTO Schemas (Template, DataBaseName, ObjectName) VALUES
     (N'ADDCatalogos', N'ADD_Catalogos', N'DocumentTypes'),
     (N'ADDCatalogos', N'ADD_Catalogos', N'vw_DocumentTypes'),
     (N'Master', N'master', N'spBackupDB'),
-    (N'Master', N'master', N'spRestoreDB');
+    (N'Master', N'master', N'spRestoreDB'),
+    (N'Content', N'', N'Documents'),
+    (N'Content', N'', N'vw_Documents'),
+    (N'DocumentMetadata', N'', N'Metadata'),
+    (N'DocumentMetadata', N'', N'vw_Metadata');
 DROP TABLE IF EXISTS SchemaVersion;
 CREATE TABLE SchemaVersion (Name NVARCHAR(50) NOT NULL, Version NVARCHAR(20) NOT NULL);
 INSERT INTO SchemaVersion (Name, Version) VALUES (N'Schemas', N'1.0');
