@@ -1,5 +1,5 @@
 // Sustituto de SQL Server (no es SQL Server): habla la parte de TDS 7.4 que usa System.Data.SqlClient
-// (PRELOGIN sin cifrado, LOGIN7, lotes SQL, RPC y ATTENTION) y pasa el SQL a SqlSession.
+// (PRELOGIN sin cifrado, LOGIN7, lotes SQL y RPC) y pasa el SQL a SqlSession.
 using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
@@ -71,9 +71,6 @@ public sealed class TdsServer : IDisposable
                         break;
                     case 0x03:
                         rpc(session!, data, reply);
-                        break;
-                    case 0x06:
-                        reply.Done(0xFD, 0x20, 0);
                         break;
                 }
                 reply.Send(stream);
@@ -162,26 +159,16 @@ public sealed class TdsServer : IDisposable
             string name = Encoding.Unicode.GetString(data, p + 1, data[p] * 2);
             p += 1 + data[p] * 2 + 1;
             byte type = data[p++];
-            object? value;
-            if (type == 0x26)
+            if (type != 0xE7)
             {
-                int size = data[p + 1];
-                value = size == 0 ? null : size == 8 ? BitConverter.ToInt64(data, p + 2) : BitConverter.ToInt32(data, p + 2);
-                p += 2 + size;
-            }
-            else if (type is 0xE7 or 0xA7 or 0xEF or 0xAF)
-            {
-                int size = BitConverter.ToUInt16(data, p + 7);
-                var encoding = type is 0xE7 or 0xEF ? Encoding.Unicode : Encoding.Latin1;
-                value = size == 0xFFFF ? null : encoding.GetString(data, p + 9, size);
-                p += 9 + (size == 0xFFFF ? 0 : size);
-            }
-            else
-            {
+                // la librería solo envía parámetros nvarchar
                 reply.Error(8016, 16, $"The incoming RPC has an unsupported data type 0x{type:X2}.");
                 reply.Done(0xFE, 0x02, 0);
                 return;
             }
+            int size = BitConverter.ToUInt16(data, p + 7);
+            string? value = size == 0xFFFF ? null : Encoding.Unicode.GetString(data, p + 9, size);
+            p += 9 + (size == 0xFFFF ? 0 : size);
             values.Add((name, value));
         }
         var parameters = values.Skip(procedure == null ? 2 : 0).ToDictionary(v => v.Item1, v => v.Item2);
