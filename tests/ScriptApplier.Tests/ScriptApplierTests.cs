@@ -37,6 +37,14 @@ public sealed class ScriptApplierTests : IDisposable
         return Convert.ToString(cmd.ExecuteScalar()) ?? "";
     }
 
+    /// <summary>Instala y aplica el template Content en document_1_content, que crea el llamador.</summary>
+    private void installCompany()
+    {
+        Assert.True(applier().initInstallDB());
+        query("master", "CREATE DATABASE document_1_content");
+        Assert.True(applier().ApplySqlScript("Content", "document_1_content"));
+    }
+
     private string folder(params string[] scripts)
     {
         var dir = Directory.CreateDirectory(Path.Combine(data, "scripts")).FullName;
@@ -115,9 +123,7 @@ public sealed class ScriptApplierTests : IDisposable
     [Fact]
     public void ApplyingACompanyTemplateNeedsAKnownTemplateAndAnExistingDatabase()
     {
-        Assert.True(applier().initInstallDB());
-        query("master", "CREATE DATABASE document_1_content");
-        Assert.True(applier().ApplySqlScript("Content", "document_1_content"));
+        installCompany();
         Assert.Equal("0", query("document_1_content", "SELECT COUNT(1) FROM vw_Documents"));
         Assert.False(applier().ApplySqlScript("Unknown", "document_1_content"));
         Assert.False(applier().ApplySqlScript("Content", "NoSuchDb"));
@@ -128,9 +134,7 @@ public sealed class ScriptApplierTests : IDisposable
     [Fact]
     public void FixForCompanyMakesTheViewAgain()
     {
-        Assert.True(applier().initInstallDB());
-        query("master", "CREATE DATABASE document_1_content");
-        Assert.True(applier().ApplySqlScript("Content", "document_1_content"));
+        installCompany();
         query("document_1_content", "DROP VIEW vw_Documents");
         Assert.Equal(1, applier().ApplyFixForCompany("Content", "document_1_content"));
         Assert.Equal("0", query("document_1_content", "SELECT COUNT(1) FROM vw_Documents"));
