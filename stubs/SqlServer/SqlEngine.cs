@@ -79,8 +79,12 @@ public sealed class SqlEngine
         {
             (backup ? database : file).BackupDatabase(backup ? file : database);
         }
-        using var master = Open(FileOf("master"));
-        Scalar(master, "INSERT INTO sysdatabases SELECT $0 WHERE NOT EXISTS (SELECT 1 FROM sysdatabases WHERE name = $0)", db);
+        if (!backup)
+        {
+            // RESTORE puede crear la base de datos
+            using var master = Open(FileOf("master"));
+            Scalar(master, "INSERT INTO sysdatabases SELECT $0 WHERE NOT EXISTS (SELECT 1 FROM sysdatabases WHERE name = $0)", db);
+        }
     }
 
     /// <summary>OBJECT_ID('[db.][dbo.]name'): id de la tabla, vista o procedimiento, o NULL.</summary>
