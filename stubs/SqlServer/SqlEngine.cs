@@ -44,6 +44,9 @@ public sealed class SqlEngine
         return conn;
     }
 
+    /// <summary>Un nombre sin los corchetes de T-SQL: [db].[obj] pasa a db.obj.</summary>
+    public static string Unbracket(string name) => name.Replace("[", "").Replace("]", "");
+
     public static object? Scalar(SqliteConnection conn, string sql, params object[] values)
     {
         using var cmd = conn.CreateCommand();
@@ -90,7 +93,7 @@ public sealed class SqlEngine
     /// <summary>OBJECT_ID('[db.][dbo.]name'): id de la tabla, vista o procedimiento, o NULL.</summary>
     public long? ObjectId(string name, string currentDb)
     {
-        var parts = name.Replace("[", "").Replace("]", "").Split('.');
+        var parts = Unbracket(name).Split('.');
         var db = parts.Length == 3 ? parts[0] : currentDb;
         if (!Exists(db))
         {
@@ -136,7 +139,7 @@ public sealed class SqlSession : IDisposable
     /// <summary>Ejecuta un procedimiento guardado con los parámetros por nombre.</summary>
     public (List<ResultSet>, int) Call(string procedure, Dictionary<string, object?> parameters)
     {
-        var body = SqlEngine.Scalar(conn, "SELECT body FROM __procedures WHERE name = $0", procedure.Replace("[", "").Replace("]", "")) as string;
+        var body = SqlEngine.Scalar(conn, "SELECT body FROM __procedures WHERE name = $0", SqlEngine.Unbracket(procedure)) as string;
         return Run(body ?? throw new SqlError(2812, $"Could not find stored procedure '{procedure}'."), parameters);
     }
 
@@ -159,7 +162,7 @@ public sealed class SqlSession : IDisposable
         }
         if ((m = CreateProcedure.Match(sql)).Success)
         {
-            var name = translate(m.Groups["name"].Value).Replace("[", "").Replace("]", "");
+            var name = SqlEngine.Unbracket(translate(m.Groups["name"].Value));
             SqlEngine.Scalar(conn, (m.Groups["alter"].Success ? "INSERT OR REPLACE" : "INSERT") + " INTO __procedures VALUES ($0, $1)", name, m.Groups["body"].Value);
             return (sets, 0);
         }
@@ -206,7 +209,7 @@ public sealed class SqlSession : IDisposable
         {
             return text.TrimStart('N', 'n')[1..^1].Replace("''", "'");
         }
-        return text.Replace("[", "").Replace("]", "");
+        return SqlEngine.Unbracket(text);
     }
 
     /// <summary>[db].dbo.obj pasa a la base adjunta db (o a main si es la actual), dbo.obj a obj y N'..' a '..'.</summary>
@@ -222,7 +225,7 @@ public sealed class SqlSession : IDisposable
             {
                 return "";
             }
-            var db = m.Groups["db"].Value.Replace("[", "").Replace("]", "");
+            var db = SqlEngine.Unbracket(m.Groups["db"].Value);
             if (db.Equals(Database, StringComparison.OrdinalIgnoreCase))
             {
                 return "";
