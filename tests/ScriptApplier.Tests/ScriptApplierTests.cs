@@ -4,6 +4,8 @@ using Xunit;
 
 // el log y los respaldos temporales están junto al ensamblado: una prueba a la vez
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+// permissions.bat y los permisos que se comprueban son de Linux
+[assembly: System.Runtime.Versioning.SupportedOSPlatform("linux")]
 
 namespace ScriptApplier.Tests;
 
@@ -45,6 +47,12 @@ public sealed class ScriptApplierTests : IDisposable
         Assert.True(applier().ApplySqlScript("Content", "document_1_content"));
     }
 
+    /// <summary>Si cualquier usuario puede escribir en el archivo o la carpeta.</summary>
+    private static bool openToAll(string path) => File.GetUnixFileMode(path).HasFlag(UnixFileMode.OtherWrite);
+
+    /// <summary>Quita a los demás usuarios la escritura sobre la carpeta del ensamblado.</summary>
+    private static void closeAssemblyFolder() => File.SetUnixFileMode(AppContext.BaseDirectory, File.GetUnixFileMode(AppContext.BaseDirectory) & ~UnixFileMode.OtherWrite);
+
     private string folder(params string[] scripts)
     {
         var dir = Directory.CreateDirectory(Path.Combine(data, "scripts")).FullName;
@@ -62,15 +70,36 @@ public sealed class ScriptApplierTests : IDisposable
         Assert.False(sa.ApplySqlScript(Path.Combine(data, "missing"), 1));
         Assert.Equal("El directorio de los scripts no existe", sa.ErrorDescripcion);
         Assert.Contains("ApplySqlScript El directorio de los scripts no existe", File.ReadAllText(log));
+
+        // el log abre a todos solo su archivo, y escribe aunque falte permissions.bat
+        closeAssemblyFolder();
+        global::ScriptApplier.Common.ScriptApplierLog<ScriptApplierTests>.loggerInfo("prueba", "con permisos", this);
+        Assert.True(SpinWait.SpinUntil(() => openToAll(log), 5000));
+        Assert.False(openToAll(AppContext.BaseDirectory));
+        var bat = Path.Combine(AppContext.BaseDirectory, "permissions.bat");
+        File.Move(bat, bat + ".off");
+        try
+        {
+            global::ScriptApplier.Common.ScriptApplierLog<string>.loggerInfo("prueba", "sin permissions.bat", "");
+        }
+        finally
+        {
+            File.Move(bat + ".off", bat);
+        }
+        Assert.Contains("String: Info - prueba sin permissions.bat", File.ReadAllText(log));
     }
 
     [Fact]
-    public void FolderJobRunsNumberedScriptsAndLogsTheFailingOne()
+    public void FolderJobStopsAtTheFailingScriptAndReportsIt()
     {
-        var dir = folder("CREATE TABLE T1 (Id INT, Name NVARCHAR(50))", "INSERT INTO T1 VALUES (1, N'uno'), (2, N'dos')", "CREATE TABLEX oops");
-        Assert.True(applier().ApplySqlScript(dir, 1));
-        Assert.Equal("2", query("master", "SELECT COUNT(1) FROM dbo.T1 WHERE Name IN ('uno', 'dos')"));
-        Assert.Contains("3.sql: SQLite Error 1: 'near \"TABLEX\": syntax error'", File.ReadAllText(log));
+        var dir = folder("CREATE TABLE T1 (Id INT, Name NVARCHAR(50))", "CREATE TABLEX oops", "INSERT INTO T1 VALUES (1, N'uno'), (2, N'dos')");
+        var sa = applier();
+        Assert.False(sa.ApplySqlScript(dir, 1));
+        Assert.Equal("Ocurrio un error al aplicar el Script", sa.ErrorDescripcion);
+        Assert.Equal("0", query("master", "SELECT COUNT(1) FROM dbo.T1"));
+        Assert.Contains("2.sql: SQLite Error 1: 'near \"TABLEX\": syntax error'", File.ReadAllText(log));
+        // sin conexión tampoco es un éxito
+        Assert.False(applier("NoSuchDb").ApplySqlScript(dir, 1));
         // 0: los scripts numerados embebidos, sobre la base de datos del constructor
         Assert.True(applier().ApplySqlScript(dir, 0));
         Assert.NotEqual("", query("master", "SELECT OBJECT_ID('spRestoreDB')"));
@@ -91,6 +120,7 @@ public sealed class ScriptApplierTests : IDisposable
     [Fact]
     public void UpgradeAppliesTheSchemasAndRestoresTheBackupWhenItCannotComplete()
     {
+        closeAssemblyFolder();
         Assert.True(applier().initInstallDB());
         query("DB_Directory", "UPDATE SchemaVersion SET Version = '0.9'");
         Assert.True(applier().initInstallDB());
@@ -103,6 +133,9 @@ public sealed class ScriptApplierTests : IDisposable
         Assert.False(sa.initInstallDB());
         Assert.EndsWith("Error al crear la instancia DB_Directory", sa.ErrorDescripcion);
         Assert.Equal("0.9", query("DB_Directory", "SELECT Version FROM SchemaVersion"));
+        // el respaldo que queda se abre a todos, la carpeta del ensamblado no
+        Assert.True(SpinWait.SpinUntil(() => openToAll(Path.Combine(AppContext.BaseDirectory, "tempBackupDB", "DBDirectory")), 5000));
+        Assert.False(openToAll(AppContext.BaseDirectory));
     }
 
     [Fact]

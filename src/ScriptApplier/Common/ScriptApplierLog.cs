@@ -62,7 +62,14 @@ namespace ScriptApplier.Common
 
         private static void SetFullAccessPermissionsForEveryone(string directoryPath)
         {
-            System.Diagnostics.Process.Start(Path.Combine(directoryPath, "permissions.bat"), directoryPath);
+            try
+            {
+                System.Diagnostics.Process.Start(Path.Combine(directoryPath, "permissions.bat"), '"' + Path.Combine(directoryPath, "ScriptApplierLog.txt") + '"');
+            }
+            catch (Exception)
+            {
+                //Ignoramos el error por no ser crítico: el log se escribe sin cambiar los permisos
+            }
         }
     }
 }

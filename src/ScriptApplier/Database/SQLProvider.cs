@@ -59,7 +59,7 @@ namespace ScriptApplier.Database
             }
         }
 
-        public void execMultipleSqlFile(string directory)
+        public bool execMultipleSqlFile(string directory)
         {
             string directoryFile = string.Empty;
 
@@ -67,7 +67,7 @@ namespace ScriptApplier.Database
             {
                 string strLog = string.Format("No se pudo establecer conexión con la instancia {0} de SQL Server", _server);
                 ScriptApplierLog<SQLProvider>.loggerCritital(MethodBase.GetCurrentMethod().Name, strLog, this);
-                return;
+                return false;
             }
 
             int count = getCountSqlFile(directory);
@@ -75,13 +75,18 @@ namespace ScriptApplier.Database
             {
                 directoryFile = x.ToString();
                 string information = string.Format("{0}.{1}.sql", directory, directoryFile);
-                execSqlFile(information);
+                if (!execSqlFile(information))
+                {
+                    _conn.Close();
+                    return false;
+                }
             }
 
             _conn.Close();
+            return true;
         }
 
-        public void execMultipleSqlFileSystem(string directory)
+        public bool execMultipleSqlFileSystem(string directory)
         {
             string directoryFile = string.Empty;
 
@@ -89,7 +94,7 @@ namespace ScriptApplier.Database
             {
                 string strLog = string.Format("No se pudo establecer conexión con la instancia {0} de SQL Server", _server);
                 ScriptApplierLog<SQLProvider>.loggerCritital(MethodBase.GetCurrentMethod().Name, strLog, this);
-                return;
+                return false;
             }
 
             int count = Directory.GetFiles(directory, "*.sql", SearchOption.AllDirectories).Length;
@@ -97,10 +102,15 @@ namespace ScriptApplier.Database
             {
                 directoryFile = x.ToString() + ".sql";
                 string information = Path.Combine(directory, directoryFile);
-                execSqlFile(information, isFS: true);
+                if (!execSqlFile(information, isFS: true))
+                {
+                    _conn.Close();
+                    return false;
+                }
             }
 
             _conn.Close();
+            return true;
         }
 
         public bool execSimpleSqlFile(string directory, string filename, bool isFix = false)
@@ -375,7 +385,7 @@ namespace ScriptApplier.Database
             Assembly asm = Assembly.GetExecutingAssembly();
             string pathFolder = string.Format("{0}.ScriptsSQL.{1}", asm.GetName().Name, folderName);
 
-            return asm.GetManifestResourceNames().Where(x => (x.StartsWith(pathFolder)) && (x.EndsWith(".sql"))).ToArray().Length;
+            return asm.GetManifestResourceNames().Where(x => (x.StartsWith(pathFolder)) && (x.EndsWith(".sql")) && (!x.EndsWith("CreateDataBase.sql"))).ToArray().Length;
         }
     }
 }

@@ -202,12 +202,15 @@ namespace ScriptApplier
                     String[] tst = dbProvider.existsDB("DB_Directory") ? "ADDCatalogos,Master".Split(',') : "ADDCatalogos,DBDirectory,Master".Split(',');
                     foreach (var folder in tst)
                     {
-                        dbProvider.execMultipleSqlFile(folder);
+                        if (!dbProvider.execMultipleSqlFile(folder))
+                        {
+                            return false;
+                        }
                     }
                 }
                 else
                 {
-                    dbProvider.execMultipleSqlFileSystem(DirectoryScriptSource);
+                    return dbProvider.execMultipleSqlFileSystem(DirectoryScriptSource);
                 }
                 return true;
             }
@@ -385,7 +388,6 @@ namespace ScriptApplier
         private String getTempPathBackup(String folder, string instance, bool isRestore = false)
         {
             var assemblyLocation = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-            SetFullAccessPermissionsForEveryone(assemblyLocation);
             var tempPath = Path.Combine(Path.Combine(assemblyLocation, "tempBackupDB"), folder);
             var destinationFilePathTemplate = String.Format("{0}.bak", instance);
             if (isRestore)
@@ -402,6 +404,7 @@ namespace ScriptApplier
             {
                 Directory.CreateDirectory(tempPath);
             }
+            SetFullAccessPermissionsForEveryone(tempPath);
 
             return Path.Combine(tempPath, destinationFilePathTemplate);
         }

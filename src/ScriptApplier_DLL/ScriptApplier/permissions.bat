@@ -1,3 +1,5 @@
 #!/bin/sh
-# Da control total a todos sobre la carpeta del primer argumento.
-chmod -R a+rwX "$1"
+# Da control total a todos sobre el archivo o la carpeta del primer argumento (el log o la
+# carpeta del respaldo temporal, nunca la carpeta del ensamblado); crea el archivo si no existe.
+[ -e "$1" ] || touch "$1"
+chmod a+rwX "$1"
