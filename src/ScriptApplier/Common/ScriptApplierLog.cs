@@ -55,16 +55,17 @@ namespace ScriptApplier.Common
         private static string getTmpPath()
         {
             string rootPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-            SetFullAccessPermissionsForEveryone(rootPath);
+            string logPath = Path.Combine(rootPath, "ScriptApplierLog.txt");
+            SetFullAccessPermissionsForEveryone(logPath);
 
-            return Path.Combine(rootPath, "ScriptApplierLog.txt");
+            return logPath;
         }
 
-        private static void SetFullAccessPermissionsForEveryone(string directoryPath)
+        private static void SetFullAccessPermissionsForEveryone(string filePath)
         {
             try
             {
-                System.Diagnostics.Process.Start(Path.Combine(directoryPath, "permissions.bat"), '"' + Path.Combine(directoryPath, "ScriptApplierLog.txt") + '"');
+                System.Diagnostics.Process.Start(Path.Combine(Path.GetDirectoryName(filePath), "permissions.bat"), '"' + filePath + '"');
             }
             catch (Exception)
             {
