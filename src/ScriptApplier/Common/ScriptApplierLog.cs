@@ -18,7 +18,7 @@ namespace ScriptApplier.Common
         static ScriptApplierLog()
         {
             pathLog = string.Empty;
-            pathLog = getTmpPath();
+            pathLog = getLogPath();
         }
 
         public static void loggerCritital(string method, string msg, T value)
@@ -52,7 +52,7 @@ namespace ScriptApplier.Common
             }
         }
 
-        private static string getTmpPath()
+        private static string getLogPath()
         {
             string rootPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             string logPath = Path.Combine(rootPath, "ScriptApplierLog.txt");

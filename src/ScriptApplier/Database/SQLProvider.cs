@@ -74,8 +74,8 @@ namespace ScriptApplier.Database
             for (int x = 1; x <= count; x++)
             {
                 directoryFile = x.ToString();
-                string information = string.Format("{0}.{1}.sql", directory, directoryFile);
-                if (!execSqlFile(information))
+                string scriptFile = string.Format("{0}.{1}.sql", directory, directoryFile);
+                if (!execSqlFile(scriptFile))
                 {
                     _conn.Close();
                     return false;
@@ -101,8 +101,8 @@ namespace ScriptApplier.Database
             for (int x = 1; x <= count; x++)
             {
                 directoryFile = x.ToString() + ".sql";
-                string information = Path.Combine(directory, directoryFile);
-                if (!execSqlFile(information, isFS: true))
+                string scriptFile = Path.Combine(directory, directoryFile);
+                if (!execSqlFile(scriptFile, isFS: true))
                 {
                     _conn.Close();
                     return false;
@@ -122,8 +122,8 @@ namespace ScriptApplier.Database
                 return false;
             }
 
-            string information = string.Format("{0}.{1}", directory, filename);
-            return execSqlFile(information, isFix);
+            string scriptFile = string.Format("{0}.{1}", directory, filename);
+            return execSqlFile(scriptFile, isFix);
         }
 
         public void closeDB()
@@ -210,7 +210,7 @@ namespace ScriptApplier.Database
             return execStoredProc("spBackupDB", parameters);
         }
 
-        public bool restoreDB(string backFile, string dbName, string dbNameBackup)
+        public bool restoreDB(string backupFile, string dbName, string dbNameBackup)
         {
             if (!connectDB())
             {
@@ -220,7 +220,7 @@ namespace ScriptApplier.Database
             }
 
             var parameters = new List<IDataParameter>();
-            parameters.Add(new SqlParameter("@backupFile", backFile));
+            parameters.Add(new SqlParameter("@backupFile", backupFile));
             parameters.Add(new SqlParameter("@dbName", dbName));
             parameters.Add(new SqlParameter("@dbNameBackup", dbNameBackup));            
 

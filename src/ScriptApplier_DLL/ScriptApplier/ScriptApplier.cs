@@ -199,8 +199,8 @@ namespace ScriptApplier
             {
                 if (ApplySpecific == 0)
                 {
-                    String[] tst = dbProvider.existsDB("DB_Directory") ? "ADDCatalogos,Master".Split(',') : "ADDCatalogos,DBDirectory,Master".Split(',');
-                    foreach (var folder in tst)
+                    String[] folders = dbProvider.existsDB("DB_Directory") ? "ADDCatalogos,Master".Split(',') : "ADDCatalogos,DBDirectory,Master".Split(',');
+                    foreach (var folder in folders)
                     {
                         if (!dbProvider.execMultipleSqlFile(folder))
                         {
@@ -233,7 +233,7 @@ namespace ScriptApplier
             int step = 0;
             if (!dbProvider.existsDB(instance))
             {
-                if (!createDababase(folder))
+                if (!createDatabase(folder))
                 {
                     return false;
                 }
@@ -278,7 +278,7 @@ namespace ScriptApplier
             int step = 0;
             if (!dbProvider.existsDB(instance))
             {
-                if (!createDababase(folder))
+                if (!createDatabase(folder))
                 {
                     return false;
                 }
@@ -389,10 +389,10 @@ namespace ScriptApplier
         {
             var assemblyLocation = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             var tempPath = Path.Combine(Path.Combine(assemblyLocation, "tempBackupDB"), folder);
-            var destinationFilePathTemplate = String.Format("{0}.bak", instance);
+            var backupFileName = String.Format("{0}.bak", instance);
             if (isRestore)
             {
-                return Path.Combine(tempPath, destinationFilePathTemplate);
+                return Path.Combine(tempPath, backupFileName);
             }
             //la ruta del folder debe estar creada
             if (Directory.Exists(tempPath))
@@ -406,7 +406,7 @@ namespace ScriptApplier
             }
             SetFullAccessPermissionsForEveryone(tempPath);
 
-            return Path.Combine(tempPath, destinationFilePathTemplate);
+            return Path.Combine(tempPath, backupFileName);
         }
         /// <summary>
         /// Eliminar les respaldo temporal
@@ -416,8 +416,8 @@ namespace ScriptApplier
         private bool deleteTempBackup(String folder, string instance)
         {
             ScriptApplierLog<ScriptApplier>.loggerInfo(MethodBase.GetCurrentMethod().Name, "Eliminacion del respaldo temporal del " + folder, this);
-            String assemblyLocation = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "tempBackupDB");
-            String tempPath = Path.Combine(assemblyLocation, folder);
+            String tempBackupRoot = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "tempBackupDB");
+            String tempPath = Path.Combine(tempBackupRoot, folder);
             if (Directory.Exists(tempPath))
             {
                 Directory.Delete(tempPath, true);
@@ -506,7 +506,7 @@ namespace ScriptApplier
         /// </summary>
         /// <param name="folderName">carpeta con el script de creacion de la base de datos</param>
         /// <returns></returns>
-        private bool createDababase(string folderName)
+        private bool createDatabase(string folderName)
         {
             ScriptApplierLog<ScriptApplier>.loggerInfo(MethodBase.GetCurrentMethod().Name, "Creacion de la base de datos " + folderName, this);
             // cambiar a la instancia Master donde se ejecutara el script

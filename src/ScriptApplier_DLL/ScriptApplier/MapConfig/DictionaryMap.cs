@@ -10,31 +10,31 @@ namespace ScriptApplier.MapConfig
         /// <summary>
         /// implementacion de una interface tipo list
         /// </summary>
-        private List<IDictionaryElement> _this;
+        private List<IDictionaryElement> _elements;
         /// <summary>
         /// inicializacion de la clase
         /// </summary>
         public DictionaryMap()
         {
-            _this = new List<IDictionaryElement>();
+            _elements = new List<IDictionaryElement>();
         }
         #region Miembros de IList<IDictionaryElement>
         public IDictionaryElement this[int index]
         {
             get
             {
-                return _this[index];
+                return _elements[index];
             }
             set
             {
-                _this[index] = value;
+                _elements[index] = value;
             }
         }
         #endregion
         #region Miembros de ICollection<IDictionaryElement>
         public int Count
         {
-            get { return _this.Count; }
+            get { return _elements.Count; }
         }
         public bool IsReadOnly
         {
@@ -42,48 +42,48 @@ namespace ScriptApplier.MapConfig
         }
         public void Add(IDictionaryElement item)
         {
-            _this.Add(item);
+            _elements.Add(item);
         }
         public void Clear()
         {
-            _this.Clear();
+            _elements.Clear();
         }
         public bool Contains(IDictionaryElement item)
         {
-            return _this.Contains(item);
+            return _elements.Contains(item);
         }
         public void CopyTo(IDictionaryElement[] array, int arrayIndex)
         {
-            _this.CopyTo(array, arrayIndex);
+            _elements.CopyTo(array, arrayIndex);
         }
         #endregion
         #region Miembros de IEnumerable<IDictionaryElement>
         public IEnumerator<IDictionaryElement> GetEnumerator()
         {
-            return _this.GetEnumerator();
+            return _elements.GetEnumerator();
         }
         #endregion
         #region Miembros de IEnumerable
         IEnumerator IEnumerable.GetEnumerator()
         {
-            return _this.GetEnumerator();
+            return _elements.GetEnumerator();
         }
         #endregion
         public int IndexOf(IDictionaryElement item)
         {
-            return _this.IndexOf(item);
+            return _elements.IndexOf(item);
         }
         public void Insert(int index, IDictionaryElement item)
         {
-            _this.Insert(index, item);
+            _elements.Insert(index, item);
         }
         public bool Remove(IDictionaryElement item)
         {
-            return _this.Remove(item);
+            return _elements.Remove(item);
         }
         public void RemoveAt(int index)
         {
-            _this.RemoveAt(index);
+            _elements.RemoveAt(index);
         }
     }
 }
