@@ -17,7 +17,6 @@ namespace ScriptApplier.Common
 
         static ScriptApplierLog()
         {
-            pathLog = string.Empty;
             pathLog = getLogPath();
         }
 

@@ -61,8 +61,6 @@ namespace ScriptApplier.Database
 
         public bool execMultipleSqlFile(string directory)
         {
-            string directoryFile = string.Empty;
-
             if (!connectDB())
             {
                 string strLog = string.Format("No se pudo establecer conexión con la instancia {0} de SQL Server", _server);
@@ -73,8 +71,7 @@ namespace ScriptApplier.Database
             int count = getCountSqlFile(directory);
             for (int x = 1; x <= count; x++)
             {
-                directoryFile = x.ToString();
-                string scriptFile = string.Format("{0}.{1}.sql", directory, directoryFile);
+                string scriptFile = string.Format("{0}.{1}.sql", directory, x);
                 if (!execSqlFile(scriptFile))
                 {
                     _conn.Close();
@@ -88,8 +85,6 @@ namespace ScriptApplier.Database
 
         public bool execMultipleSqlFileSystem(string directory)
         {
-            string directoryFile = string.Empty;
-
             if (!connectDB())
             {
                 string strLog = string.Format("No se pudo establecer conexión con la instancia {0} de SQL Server", _server);
@@ -100,8 +95,7 @@ namespace ScriptApplier.Database
             int count = Directory.GetFiles(directory, "*.sql", SearchOption.AllDirectories).Length;
             for (int x = 1; x <= count; x++)
             {
-                directoryFile = x.ToString() + ".sql";
-                string scriptFile = Path.Combine(directory, directoryFile);
+                string scriptFile = Path.Combine(directory, x + ".sql");
                 if (!execSqlFile(scriptFile, isFS: true))
                 {
                     _conn.Close();
@@ -323,7 +317,7 @@ namespace ScriptApplier.Database
                                           "; Password = " + _password + ";";
 
                 // Generamos la nueva conexión llamada _conn
-                _conn = new System.Data.SqlClient.SqlConnection();
+                _conn = new SqlConnection();
                 _conn.ConnectionString = connectionString;
                 _conn.Open();
                 return true;

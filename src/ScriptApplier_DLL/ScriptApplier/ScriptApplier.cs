@@ -194,7 +194,6 @@ namespace ScriptApplier
         /// <returns></returns>
         private bool AplicaScript(string DirectoryScriptSource, int ApplySpecific)
         {
-            String lineError = "0";
             try
             {
                 if (ApplySpecific == 0)
@@ -216,7 +215,7 @@ namespace ScriptApplier
             }
             catch (Exception x)
             {
-                mError = "ERROR " + lineError + ": <" + x.Message + ">";
+                mError = "ERROR 0: <" + x.Message + ">";
                 ScriptApplierLog<ScriptApplier>.loggerCritital(MethodBase.GetCurrentMethod().Name, mError, this);
                 return false;
 
@@ -309,8 +308,7 @@ namespace ScriptApplier
         {
             string folder = "Master";
             string instance = "Master";
-            int step = 0;
-            step = schemaValidateDB(instance, instance);
+            int step = schemaValidateDB(instance, instance);
             if (step != 1)
             {
                 if (!applyOptionStep(step, folder, instance, false))

@@ -83,8 +83,7 @@ namespace ScriptApplier.MapConfig
                 using (Stream stream = _assembly.GetManifestResourceStream(fileName))
                 using (StreamReader reader = new StreamReader(stream))
                 {
-                    string line = String.Empty;
-                    line = reader.ReadLine();
+                    string line = reader.ReadLine();
                     do
                     {
                         string[] parts = line.Split(',');
